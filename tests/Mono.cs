@@ -1,7 +1,8 @@
-[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
 using System;
 using System.Diagnostics;
 using System.IO;
+
+[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
 
 // Runs the built programs as their callers do: "mono <exe> <args>" in a child process.
 static class Mono {
