@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.Json;
 
 [assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
 
@@ -8,6 +9,7 @@ using System.IO;
 static class Mono {
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     public static string Temp() { var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()); Directory.CreateDirectory(dir); return dir; }
+    public static JsonElement Json(string file) { return JsonDocument.Parse(File.ReadAllText(file)).RootElement; }
     // A home of its own gives Mono's registry, kept under $HOME/.mono, an empty start.
     public static int Run(string exe, string home, params string[] args) {
         var info = new ProcessStartInfo("mono") { UseShellExecute = false };

@@ -38,8 +38,8 @@ public class PrismAuthReturnTests : IDisposable {
         Assert.Equal(0, Run("--register", session));
         Assert.Equal(0, Callback(session));
         Assert.Equal(Link + "\n", File.ReadAllText(Path.Combine(Path.GetDirectoryName(session), "auth/links.txt")));
-        var receipt = JsonDocument.Parse(File.ReadAllText(Receipt(session))).RootElement;
-        Assert.Equal(JsonDocument.Parse(File.ReadAllText(session)).RootElement.GetProperty("id").GetString(), receipt.GetProperty("sessionId").GetString());
+        var receipt = Mono.Json(Receipt(session));
+        Assert.Equal(Mono.Json(session).GetProperty("id").GetString(), receipt.GetProperty("sessionId").GetString());
         Assert.True(receipt.GetProperty("helperDelivered").GetBoolean());
         Assert.True(receipt.GetProperty("engineExitedZero").GetBoolean());
         Assert.Equal(7, Callback(session));
@@ -73,6 +73,6 @@ public class PrismAuthReturnTests : IDisposable {
         var failing = Session("failing", authRoot: Path.Combine(dir, "missing"));
         Assert.Equal(0, Run("--register", failing));
         Assert.Equal(8, Callback(failing));
-        Assert.False(JsonDocument.Parse(File.ReadAllText(Receipt(failing))).RootElement.GetProperty("engineExitedZero").GetBoolean());
+        Assert.False(Mono.Json(Receipt(failing)).GetProperty("engineExitedZero").GetBoolean());
     }
 }

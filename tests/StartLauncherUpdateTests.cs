@@ -27,7 +27,6 @@ public class StartLauncherUpdateTests {
         return Job(JsonSerializer.Serialize(new { launcherPid, source, target, launcher = Path.Combine(target, "launcher.sh"), ui = new { visible = true } }));
     }
     int Run(string job) { return Mono.Run(Path.Combine(install, "StartLauncherUpdate.exe"), null, job); }
-    static JsonElement Json(string file) { return JsonDocument.Parse(File.ReadAllText(file)).RootElement; }
     int Pid(string file) { return int.Parse(File.ReadAllText(file).Trim()); }
 
     [Fact]
@@ -37,10 +36,10 @@ public class StartLauncherUpdateTests {
         var job = Job(old.Id);
         Assert.Equal(0, Run(job));
         Assert.Contains("# new", File.ReadAllText(Path.Combine(target, "launcher.sh")));
-        var ready = Json(job + ".ready");
+        var ready = Mono.Json(job + ".ready");
         Assert.Equal(Pid(started), ready.GetProperty("pid").GetInt32());
         Assert.True(ready.GetProperty("ui").GetProperty("visible").GetBoolean());
-        var relaunch = Json(job + ".relaunch");
+        var relaunch = Mono.Json(job + ".relaunch");
         Assert.Equal(Pid(started), relaunch.GetProperty("newPid").GetInt32());
         Assert.True(relaunch.GetProperty("trusted").GetBoolean());
         Assert.Equal(Pid(started), Pid(started + ".ended"));
@@ -52,7 +51,7 @@ public class StartLauncherUpdateTests {
         var job = Job(0);
         Assert.Equal(1, Run(job));
         Assert.Contains("# old", File.ReadAllText(Path.Combine(target, "launcher.sh")));
-        Assert.Equal(Pid(started), Json(job + ".result").GetProperty("fallbackPid").GetInt32());
+        Assert.Equal(Pid(started), Mono.Json(job + ".result").GetProperty("fallbackPid").GetInt32());
         Assert.False(File.Exists(job + ".startup-error"));
         // A job that is not JSON fails before .armed, so the exe reports the startup error.
         job = Job("not json");
