@@ -53,6 +53,10 @@ public class PrismAuthReturnTests : IDisposable {
         Assert.Equal(0, Run("--register", a));
         Assert.Equal(0, Run("--register", b));
         Assert.Equal(4, Run("--release", a));
+        // b's key moved into the machine-wide classes: a class that a live session owns there is busy.
+        var machine = Path.Combine(home, "machine/LocalMachine/software/classes"); Directory.CreateDirectory(machine);
+        Directory.Move(Path.Combine(home, ".mono/registry/CurrentUser/software/classes/prismlauncher"), Path.Combine(machine, "prismlauncher"));
+        Assert.Equal(5, Run("--register", a));
         Assert.Equal(0, Run("--release", b));
     }
 

@@ -60,7 +60,7 @@ public static class PrismAuthReturn
                 return 4;
         }
         bool empty = false;
-        using (var machine = Registry.ClassesRoot.OpenSubKey("prismlauncher")) {
+        using (var machine = Registry.LocalMachine.OpenSubKey(KeyPath)) {
             if (machine != null && (machine.GetValueNames().Length != 0 || machine.GetSubKeyNames().Length != 0)) {
                 var machineSession = Convert.ToString(machine.GetValue("SyroNexSession"));
                 if (string.IsNullOrEmpty(machineSession)) return 4;
