@@ -7,7 +7,7 @@ using System.Text.Json;
 using Xunit;
 
 public class PrismAuthReturnTests : IDisposable {
-    static readonly string Helper = Path.Combine(Mono.Root, "002_part/bin/Debug/net48/PrismAuthReturn.exe");
+    static readonly string Helper = Path.Combine(Mono.Root, "PrismAuthReturn/bin/Debug/net48/PrismAuthReturn.exe");
     static readonly string EngineExe = Path.Combine(Mono.Root, "stubs/engine/bin/Debug/net10.0/engine");
     const string Link = "prismlauncher://oauth/microsoft?code=C&state=S";
     readonly string home = Mono.Temp(), dir = Mono.Temp();

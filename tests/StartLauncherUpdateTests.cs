@@ -5,7 +5,7 @@ using System.Text.Json;
 using Xunit;
 
 public class StartLauncherUpdateTests {
-    static readonly string Built = Path.Combine(Mono.Root, "001_part/bin/Debug/net48");
+    static readonly string Built = Path.Combine(Mono.Root, "StartLauncherUpdate/bin/Debug/net48");
     readonly string dir = Mono.Temp(), install, jobs, source, target, started;
 
     // A temporary install folder holds the built exe and its script, beside a jobs folder.
