@@ -31,8 +31,8 @@ internal static class StartLauncherUpdate {
             info.UseShellExecute = false; info.CreateNoWindow = true; info.RedirectStandardInput = true; info.RedirectStandardOutput = true; info.RedirectStandardError = true;
             using (Process p = new Process()) {
                 p.StartInfo = info;
-                p.OutputDataReceived += (DataReceivedEventHandler)delegate { };
-                p.ErrorDataReceived += (DataReceivedEventHandler)delegate { };
+                p.OutputDataReceived += delegate { };
+                p.ErrorDataReceived += delegate { };
                 if (!p.Start()) { throw new InvalidOperationException(); }
                 // Closing stdin and draining both output streams into empty handlers keeps the
                 // script from blocking on input or on a full pipe.
