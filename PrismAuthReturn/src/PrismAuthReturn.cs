@@ -4,8 +4,6 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Security.Principal;
-using System.Security.AccessControl;
 using System.Text;
 using System.Threading;
 using System.Web;
