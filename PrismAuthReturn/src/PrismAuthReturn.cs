@@ -120,10 +120,10 @@ public static class PrismAuthReturn
     static string Hash(string value) {
         using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(value))).Replace("-", "").ToLowerInvariant();
     }
-    static void Receipt(Session s, bool delivered) {
+    static void Receipt(Session s, bool engineExitedZero) {
         var temporary = s.receiptFile + "." + Guid.NewGuid().ToString() + ".tmp";
-        // helperDelivered is always true here. The delivered flag goes to engineExitedZero.
-        File.WriteAllText(temporary, Json.Serialize(new { schema = 1, sessionId = s.id, helperDelivered = true, engineExitedZero = delivered, at = Now() }));
+        // helperDelivered is always true here: the helper handed the link on, whatever the engine did.
+        File.WriteAllText(temporary, Json.Serialize(new { schema = 1, sessionId = s.id, helperDelivered = true, engineExitedZero, at = Now() }));
         // The write goes to a unique temp file first, so a reader never sees a half-written
         // receipt. File.Replace needs an existing target, so a missing one is moved into place.
         if (File.Exists(s.receiptFile)) File.Replace(temporary, s.receiptFile, null);
